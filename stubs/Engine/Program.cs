@@ -2,7 +2,6 @@
 // files the launcher hands it, prints what it was given and counts frames at 60 a second, so
 // that the launcher's PLAY path can be followed end to end.
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
