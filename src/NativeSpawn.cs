@@ -42,6 +42,7 @@ namespace TekkenTagNativeRecomp.Launcher
 		public Task Monitor;
 		[DllImport("kernel32.dll")] static extern uint WaitForSingleObject(Microsoft.Win32.SafeHandles.SafeFileHandle h,uint ms);
 		[DllImport("kernel32.dll")] static extern bool GetExitCodeProcess(Microsoft.Win32.SafeHandles.SafeFileHandle h,out uint code);
+		[DllImport("kernel32.dll")] static extern bool TerminateProcess(Microsoft.Win32.SafeHandles.SafeFileHandle h,uint code);
 		public NativeChild(int id,IntPtr h){Id=id;handle=new Microsoft.Win32.SafeHandles.SafeFileHandle(h,true);}
 		/// <summary>
 		/// A negative timeout waits forever. Returns true when the process has exited, false on
@@ -49,6 +50,10 @@ namespace TekkenTagNativeRecomp.Launcher
 		/// </summary>
 		public bool WaitForExit(int timeout=-1){uint r=WaitForSingleObject(handle,(uint)(timeout<0?-1:timeout));if(r==uint.MaxValue)throw new Win32Exception();return r==0;}
 		public bool HasExited{get{return WaitForExit(0);}}
+		/// <summary>
+		/// Ends the process with exit code 1; a process that has already exited is left as it is.
+		/// </summary>
+		public void Kill(){TerminateProcess(handle,1);}
 		/// <summary>
 		/// Read before exit this yields the still-active code 259; the unchecked cast maps large
 		/// status codes to negative values.

@@ -12,10 +12,10 @@ namespace TekkenTagNativeRecomp.Launcher
 {
 public static class Program{
     /// <summary>
-    /// Any argument containing "tests", plus --self-test, marks an unattended run that must exit
-    /// with a code instead of showing a dialog.
+    /// Any argument containing "tests", plus --self-test and --ui-play-smoke, marks an unattended
+    /// run that must exit with a code instead of showing a dialog.
     /// </summary>
-    static Func<string,bool> isTestArgument=n=>n.Contains("tests")||n=="--self-test";
+    static Func<string,bool> isTestArgument=n=>n.Contains("tests")||n=="--self-test"||n=="--ui-play-smoke";
     public static string FindWorkspace(){
         return AppDomain.CurrentDomain.BaseDirectory;
     }

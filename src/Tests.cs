@@ -113,18 +113,18 @@ public static class Tests {
     }catch(Exception ex){Json.Write(Path.Combine(root,"selftest-results.json"),new Result{Passed=passed.ToArray(),Success=false,Error=ex.ToString()});return 1;}
   }
   public static int EngineRuns(string root,string workspace){
-    Directory.CreateDirectory(root); var store=new Store(root); var svc=new Service(store);
+    Directory.CreateDirectory(root); var store=new Store(root); var svc=new Service(store); var ran=new List<string>();
     try{
         svc.Prepare(Environment.GetEnvironmentVariable("TTNR_TEST_ISO"),Path.Combine(root,"Instalación ñ 漢字"),null,CancellationToken.None);
         store.Config.Engine="f61e"; store.Config.Scale=1;
         string saves=Path.Combine(root,"Saves"); Directory.CreateDirectory(saves);
         store.Config.Card=new Service(store).NewCard(); store.Save();
-        var ran=new List<string>();
         foreach(var profile in new[]{"window","borderless","x2","x3","d3d12"}){
           store.Config.Engine="f61e"; store.Config.Aspect="4:3"; store.Config.Backend=profile=="d3d12"?"d3d12":"vulkan"; store.Config.Scale=profile=="x2"?2:profile=="x3"?3:1; store.Config.Mode=profile=="borderless"?"borderless":"window"; store.Save();
           var child=svc.Launch(workspace,120,null).GetAwaiter().GetResult();
-          // 45 seconds per profile; a hang fails the whole run instead of blocking it.
-          if(!child.WaitForExit(45000)) throw new Exception("Timeout del motor; requiere revisión.");
+          // 45 seconds per profile; a hung engine is killed and fails the whole run instead of
+          // blocking it.
+          if(!child.WaitForExit(45000)){ child.Kill(); throw new Exception("Timeout del motor; requiere revisión."); }
           ran.Add(profile+":"+child.ExitCode+":card="+Files.Hash(store.Config.Card).Substring(0,12)+":backups="+Directory.Exists(Path.Combine(root,"Backups")));
           // Rewritten after every profile so a later failure still leaves the earlier rows; the
           // first nonzero exit stops the loop.
@@ -132,7 +132,7 @@ public static class Tests {
           if(child.ExitCode!=0) return 1;
         }
         return 0;
-    }catch(Exception ex){Json.Write(Path.Combine(root,"engine-tests.json"),new Result{Passed=new string[0],Success=false,Error=ex.ToString()});return 1;}
+    }catch(Exception ex){Json.Write(Path.Combine(root,"engine-tests.json"),new Result{Passed=ran.ToArray(),Success=false,Error=ex.ToString()});return 1;}
   }
 }
 }
