@@ -11,28 +11,28 @@ namespace TekkenTagNativeRecomp.Launcher
 {
 	public static class NativeSpawn
 	{
-		[StructLayout(LayoutKind.Sequential)] struct SA { public int size; public IntPtr descriptor; [MarshalAs(UnmanagedType.Bool)] public bool inherit; }
-		[StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] struct SI { public int size; public string reserved,desktop,title; public int x,y,cx,cy,charsX,charsY,fill; public int flags; public short show,reserved2; public IntPtr r2,input,output,error; }
-		[StructLayout(LayoutKind.Sequential)] struct PI { public IntPtr process,thread; public int pid,tid; }
-		[DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern IntPtr CreateFile(string name,uint access,uint share,ref SA sa,uint creation,uint attrs,IntPtr template);
-		[DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern bool CreateProcess(string app,StringBuilder command,IntPtr pa,IntPtr ta,bool inherit,uint flags,IntPtr environment,string directory,ref SI startup,out PI info);
+		[StructLayout(LayoutKind.Sequential)] struct SecurityAttributes { public int size; public IntPtr descriptor; [MarshalAs(UnmanagedType.Bool)] public bool inherit; }
+		[StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] struct StartupInfo { public int size; public string reserved,desktop,title; public int x,y,cx,cy,charsX,charsY,fill; public int flags; public short show,reserved2; public IntPtr r2,input,output,error; }
+		[StructLayout(LayoutKind.Sequential)] struct ProcessInformation { public IntPtr process,thread; public int pid,tid; }
+		[DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern IntPtr CreateFile(string name,uint access,uint share,ref SecurityAttributes sa,uint creation,uint attrs,IntPtr template);
+		[DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern bool CreateProcess(string app,StringBuilder command,IntPtr pa,IntPtr ta,bool inherit,uint flags,IntPtr environment,string directory,ref StartupInfo startup,out ProcessInformation info);
 		[DllImport("kernel32.dll")] static extern bool CloseHandle(IntPtr h);
 		public static NativeChild Start(ProcessStartInfo p,string logs) {
 			// Inheritable security attributes let the child receive the NUL and log file handles.
-			Directory.CreateDirectory(logs);var sa=new SA{size=Marshal.SizeOf(typeof(SA)),inherit=true};var handles=new List<IntPtr>();IntPtr input=IntPtr.Zero;
+			Directory.CreateDirectory(logs);var sa=new SecurityAttributes{size=Marshal.SizeOf(typeof(SecurityAttributes)),inherit=true};var handles=new List<IntPtr>();IntPtr environmentBlock=IntPtr.Zero;
 			try{Func<string,uint,uint,IntPtr>open=(name,access,create)=>{var h=CreateFile(name,access,1,ref sa,create,128,IntPtr.Zero);if(h==new IntPtr(-1))throw new Win32Exception();handles.Add(h);return h;};
 			// 0x100 makes the child use the three handles in si; the log files are created new in
 			// this run's folder.
-			var si=new SI{size=Marshal.SizeOf(typeof(SI)),flags=0x100,input=open("NUL",0x80000000,3),output=open(Path.Combine(logs,"stdout.log"),0x40000000,1),error=open(Path.Combine(logs,"stderr.log"),0x40000000,1)};
+			var si=new StartupInfo{size=Marshal.SizeOf(typeof(StartupInfo)),flags=0x100,input=open("NUL",0x80000000,3),output=open(Path.Combine(logs,"stdout.log"),0x40000000,1),error=open(Path.Combine(logs,"stderr.log"),0x40000000,1)};
 			// The environment block is sorted case-insensitively, each entry NUL-terminated, with
 			// a final extra NUL.
-			var environment=p.EnvironmentVariables.Keys.Cast<string>().OrderBy(x=>x,StringComparer.OrdinalIgnoreCase);string block=string.Join("\0",environment.Select(k=>k+"="+p.EnvironmentVariables[k]))+"\0\0";input=Marshal.StringToHGlobalUni(block);
+			var environment=p.EnvironmentVariables.Keys.Cast<string>().OrderBy(x=>x,StringComparer.OrdinalIgnoreCase);string block=string.Join("\0",environment.Select(k=>k+"="+p.EnvironmentVariables[k]))+"\0\0";environmentBlock=Marshal.StringToHGlobalUni(block);
 			// CREATE_UNICODE_ENVIRONMENT (0x400) is needed because the block is UTF-16;
 			// CREATE_NO_WINDOW is 0x08000000.
-			var command=new StringBuilder(Service.Quote(p.FileName)+" "+p.Arguments);if(!CreateProcess(p.FileName,command,IntPtr.Zero,IntPtr.Zero,true,0x08000000|0x00000400,input,p.WorkingDirectory,ref si,out var info))throw new Win32Exception();
+			var command=new StringBuilder(Service.Quote(p.FileName)+" "+p.Arguments);if(!CreateProcess(p.FileName,command,IntPtr.Zero,IntPtr.Zero,true,0x08000000|0x00000400,environmentBlock,p.WorkingDirectory,ref si,out var info))throw new Win32Exception();
 			// The parent closes its copies of the inherited handles and the thread handle; only
 			// the process handle is kept.
-			CloseHandle(info.thread);return new NativeChild(info.pid,info.process);} finally{foreach(var h in handles)CloseHandle(h);if(input!=IntPtr.Zero)Marshal.FreeHGlobal(input);}
+			CloseHandle(info.thread);return new NativeChild(info.pid,info.process);} finally{foreach(var h in handles)CloseHandle(h);if(environmentBlock!=IntPtr.Zero)Marshal.FreeHGlobal(environmentBlock);}
 		}
 	}
 	public sealed class NativeChild
