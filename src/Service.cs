@@ -18,16 +18,16 @@ namespace TekkenTagNativeRecomp.Launcher
 		}
 
 		public Installation ReadInstall(){
-			var workspace = Store.Config.Install;
-			if(string.IsNullOrEmpty(workspace))
+			var install = Store.Config.Install;
+			if(string.IsNullOrEmpty(install))
 				throw new InvalidOperationException("Seleccione una carpeta y prepare la ISO.");
-			// The manifest sits in the workspace root. Only schema 1 with the matching content ABI
+			// The manifest sits in the installation folder. Only schema 1 with the matching content ABI
 			// and State "ResourcesReady" counts as prepared; an interrupted Prepare leaves
 			// "Preparing" and is rejected here.
-			var x = Path.Combine(workspace, "installation-v1.json");
-			if(!File.Exists(x))
+			var manifest = Path.Combine(install, "installation-v1.json");
+			if(!File.Exists(manifest))
 				throw new InvalidOperationException("El juego aún no está preparado.");
-			var i = Json.Read<Installation>(x);
+			var i = Json.Read<Installation>(manifest);
 			if(i.Schema != 1 || i.ContentAbi != "ttt-slus20001-v2-1" || i.State != "ResourcesReady")
 				throw new InvalidOperationException("Preparación pendiente o interrumpida; vuelva a preparar la ISO.");
 			return i;

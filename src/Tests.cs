@@ -75,7 +75,7 @@ public static class Tests {
         Reject(()=>{using(var ms=new MemoryStream(new byte[4096])) Files.Hash(ms,null,cts.Token);},"canceled_hash_aborts");
         var engine=Catalog.Get("f61e");
         if(!String.IsNullOrEmpty(workspace)){
-          string exe=svc.FindEngine(engine,workspace); svc.CheckEngine(engine,exe);
+          string engineDirectory=svc.FindEngine(engine,workspace); svc.CheckEngine(engine,engineDirectory);
           passed.Add("real_engine_and_DLL_hashes");
           Reject(()=>svc.CheckEngine(engine,testRoot),"reject_missing_engine");
         }
