@@ -35,7 +35,7 @@ public static class LauncherTests {
             Check(en.All(x=>!string.IsNullOrWhiteSpace(x.Value))&&es.All(x=>!string.IsNullOrWhiteSpace(x.Value)),"no_empty_translations");
             foreach(var word in Forbidden) Check(!en.Values.Concat(es.Values).Any(v=>v.IndexOf(word,StringComparison.OrdinalIgnoreCase)>=0),"no_locale_text_"+word.Replace(' ','_'));
             Check(!File.Exists(Path.Combine(workspace,"update-config.json")),"no_updater_config_in_package");
-            Check(File.Exists(Path.Combine(workspace,"bin","TekkenTagNativeRecompEngine.exe"))&&!File.Exists(Path.Combine(workspace,"bin","TekkenTag.exe")),"renamed_engine_present_old_name_absent");
+            Check(File.Exists(Path.Combine(workspace,"bin",Catalog.EngineExe))&&!File.Exists(Path.Combine(workspace,"bin","TekkenTag.exe")),"renamed_engine_present_old_name_absent");
             var store=new Store(Path.Combine(root,"settings"));
             // Snapshot of the defaults, taken before the draft is built, so later checks compare
             // against untouched values.
@@ -109,7 +109,7 @@ public static class LauncherTests {
                 string invalid=Path.Combine(root,"invalid-engine"); Directory.CreateDirectory(invalid);
                 // A file under the right name that is not an executable must not be accepted as an
                 // engine.
-                File.WriteAllText(Path.Combine(invalid,"TekkenTagNativeRecompEngine.exe"),"not an executable; integrity negative fixture only");
+                File.WriteAllText(Path.Combine(invalid,Catalog.EngineExe),"not an executable; integrity negative fixture only");
                 store.Config.EngineDirectory=invalid;
                 Check(Readiness.Inspect(store,workspace)==GameStatus.Incompatible,"existence_of_engine_file_is_insufficient");
                 store.Config.EngineDirectory=Path.Combine(workspace,"bin");

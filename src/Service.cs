@@ -99,12 +99,12 @@ namespace TekkenTagNativeRecomp.Launcher
 			// workspace.
 			if(!string.IsNullOrEmpty(Store.Config.EngineDirectory)) {
 				string u = Path.GetFullPath(Store.Config.EngineDirectory);
-				if(File.Exists(Path.Combine(u, "TekkenTagNativeRecompEngine.exe"))) return u;
+				if(File.Exists(Path.Combine(u, Catalog.EngineExe))) return u;
 			}
 			if(!string.IsNullOrEmpty(workspace))
 			{
 				string p = Files.Child(workspace, e.Hint);
-				if(File.Exists(Path.Combine(p, "TekkenTagNativeRecompEngine.exe"))) return p;
+				if(File.Exists(Path.Combine(p, Catalog.EngineExe))) return p;
 			}
 			throw new FileNotFoundException("Falta el motor local. Seleccione su carpeta. La conversión pública y la descarga de motores no están disponibles.");
 		}
@@ -165,7 +165,7 @@ namespace TekkenTagNativeRecomp.Launcher
 			if(s.Aspect == "16:9") args.AddRange(new[] { "--horplus", "--horplus-fsfix" });
 			if(!string.IsNullOrEmpty(s.Card)) { CheckCard(s.Card); args.AddRange(new[] { "--memcard", NativePaths.ForEngine(s.Card) }); }
 			if(testFrames > 0) { args.AddRange(new[] { "--run", testFrames.ToString() }); if(state != null) args.AddRange(new[] { "--load-state", NativePaths.ForEngine(state) }); }
-			var psi = new ProcessStartInfo(Path.Combine(dir, "TekkenTagNativeRecompEngine.exe"), string.Join(" ", args.Select(Quote))) { UseShellExecute=false, WorkingDirectory=dir, CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true };
+			var psi = new ProcessStartInfo(Path.Combine(dir, Catalog.EngineExe), string.Join(" ", args.Select(Quote))) { UseShellExecute=false, WorkingDirectory=dir, CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true };
 			// Inherited PS2_ and LLVM_PROFILE variables are removed so the engine sees only the
 			// values set below.
 			foreach(var k in psi.EnvironmentVariables.Keys.Cast<string>().Where(k=>k.StartsWith("PS2_",StringComparison.OrdinalIgnoreCase)||k.StartsWith("LLVM_PROFILE",StringComparison.OrdinalIgnoreCase)).ToArray()) psi.EnvironmentVariables.Remove(k);
@@ -205,7 +205,7 @@ namespace TekkenTagNativeRecomp.Launcher
 		public static void CheckCard(string path) {
 			// 8,650,752 bytes is 528 × 16,384. The file is opened exclusively and closed
 			// unchanged, so a card in use by another process fails here.
-			if(!File.Exists(path) || new FileInfo(path).Length != 8650752L) throw new InvalidDataException("Tarjeta no válida: debe ser .ps2 de 8.650.752 bytes (528 × 16.384). No se modifica.");
+			if(!File.Exists(path) || new FileInfo(path).Length != Catalog.CardBytes) throw new InvalidDataException("Tarjeta no válida: debe ser .ps2 de 8.650.752 bytes (528 × 16.384). No se modifica.");
 			using(new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {}
 		}
 

@@ -150,7 +150,7 @@ namespace TekkenTagNativeRecomp.Launcher {
   /// If any matching process's path cannot be read, or the lookup itself throws, this reports the
   /// engine as running, which blocks Select, Play and Save.
   /// </summary>
-  bool Running(){try{string exe=Path.Combine(Workspace,"bin","TekkenTagNativeRecompEngine.exe");return Process.GetProcessesByName(Path.GetFileNameWithoutExtension("TekkenTagNativeRecompEngine.exe")).Any(p=>{try{return string.Equals(p.MainModule.FileName,exe,StringComparison.OrdinalIgnoreCase);}catch{return true;}});}catch{return true;}}
+  bool Running(){try{string exe=Path.Combine(Workspace,"bin",Catalog.EngineExe);return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Catalog.EngineExe)).Any(p=>{try{return string.Equals(p.MainModule.FileName,exe,StringComparison.OrdinalIgnoreCase);}catch{return true;}});}catch{return true;}}
   async void SelectIso(){
    if(busy)return;if(Running()){MessageBox.Show(Window,T["gameRunning"]);return;}
    var dlg=new OpenFileDialog{Title=T["selectIsoTitle"],Filter=T["isoFilter"]};

@@ -44,7 +44,7 @@ public static class Tests {
         File.WriteAllBytes(bad,fake);
         Reject(()=>{using(new Disc(bad,false)){}},"reject_iso_extent_outside_image");
         var svc=new Service(store); string card=svc.NewCard();
-        Check(new FileInfo(card).Length==8650752L,"new_card_exact_size");
+        Check(new FileInfo(card).Length==Catalog.CardBytes,"new_card_exact_size");
         Check(File.ReadAllBytes(card).All(b=>b==255),"new_card_blank_ff");
         // A non-blank pattern, so any rewrite to 0xFF changes the hash; the timestamp check also
         // catches a rewrite with identical bytes.
@@ -53,7 +53,7 @@ public static class Tests {
         Service.EnsureCard(card);
         Check(Files.Hash(card)==old && File.GetLastWriteTimeUtc(card)==oldTime,"existing_card_never_rewritten");
         string missing=Service.EnsureCard(Path.Combine(testRoot,"Saves2","Card1.ps2"));
-        Check(new FileInfo(missing).Length==8650752L && File.ReadAllBytes(missing).All(b=>b==255),"missing_card_created_blank");
+        Check(new FileInfo(missing).Length==Catalog.CardBytes && File.ReadAllBytes(missing).All(b=>b==255),"missing_card_created_blank");
         Check(!Directory.Exists(Path.Combine(testRoot,"Backups")),"no_backup_folder");
         // FileShare.None holds the card exclusively for this block, so CheckCard must fail while
         // it is open.
