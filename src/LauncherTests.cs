@@ -62,7 +62,7 @@ public static class LauncherTests {
             Check(Readiness.Inspect(store,workspace)==GameStatus.Incomplete,"state_incomplete");
             // Without a real image the remaining checks are skipped, and the run still reports
             // success.
-            string? iso=Environment.GetEnvironmentVariable("TTNR_TEST_ISO");
+            string iso=Environment.GetEnvironmentVariable("TTNR_TEST_ISO");
             if(!string.IsNullOrEmpty(iso)){
                 string fake=Path.Combine(root,"truncated-copy.iso");
                 // Only one Read of at most 4 MiB is copied, so the copy is a truncated image that
@@ -133,7 +133,7 @@ public static class LauncherTests {
         var app=new Application(); var shell=new Shell(store,workspace,true); shell.State=GameStatus.Ready; shell.ShowMenu();
         // Play is non-public and found by name, so renaming it makes Invoke throw. BeginInvoke
         // defers the call until the Loaded handlers finish.
-        shell.Window.Loaded+=(s,e)=>shell.Window.Dispatcher.BeginInvoke((Action)(()=> typeof(Shell).GetMethod("Play",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic)!.Invoke(shell,null)));
+        shell.Window.Loaded+=(s,e)=>shell.Window.Dispatcher.BeginInvoke((Action)(()=> typeof(Shell).GetMethod("Play",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).Invoke(shell,null)));
         return app.Run(shell.Window);
     }
     /// <summary>
@@ -215,5 +215,5 @@ public static class LauncherTests {
     /// Walks the logical tree, collecting TextBlock text, string Content and string items. Text
     /// produced only inside control templates is not reached.
     /// </summary>
-    static IEnumerable<string> Texts(DependencyObject? o){if(o==null)yield break;if(o is System.Windows.Controls.TextBlock t)yield return t.Text;if(o is System.Windows.Controls.ContentControl c&&c.Content is string s)yield return s;if(o is System.Windows.Controls.ItemsControl ic)foreach(object it in ic.Items) if(it is string txt)yield return txt;foreach(var ch in LogicalTreeHelper.GetChildren(o).OfType<DependencyObject>()) foreach(var str in Texts(ch))yield return str;}
+    static IEnumerable<string> Texts(DependencyObject o){if(o==null)yield break;if(o is System.Windows.Controls.TextBlock t)yield return t.Text;if(o is System.Windows.Controls.ContentControl c&&c.Content is string s)yield return s;if(o is System.Windows.Controls.ItemsControl ic)foreach(object it in ic.Items) if(it is string txt)yield return txt;foreach(var ch in LogicalTreeHelper.GetChildren(o).OfType<DependencyObject>()) foreach(var str in Texts(ch))yield return str;}
 }

@@ -57,7 +57,7 @@ public static class Tests {
         Check(!Directory.Exists(Path.Combine(testRoot,"Backups")),"no_backup_folder");
         // FileShare.None holds the card exclusively for this block, so CheckCard must fail while
         // it is open.
-        using(var lk=new FileStream(card,FileMode.Open,FileAccess.ReadWrite,FileShare.None)) Reject(()=>Service.CheckCard(card),"reject_card_in_use");
+        using(new FileStream(card,FileMode.Open,FileAccess.ReadWrite,FileShare.None)) Reject(()=>Service.CheckCard(card),"reject_card_in_use");
         store.Save(); store.Save(); store.Save();
         // Three saves in a row must leave at most two matching files, so backups do not pile up.
         Check(Directory.GetFiles(testRoot,"settings-v1.json*").Length<=2,"settings_backup_bounded");
@@ -118,7 +118,7 @@ public static class Tests {
         svc.Prepare(Environment.GetEnvironmentVariable("TTNR_TEST_ISO"),Path.Combine(root,"Instalación ñ 漢字"),null,CancellationToken.None);
         store.Config.Engine="f61e"; store.Config.Scale=1;
         string saves=Path.Combine(root,"Saves"); Directory.CreateDirectory(saves);
-        store.Config.Card=new Service(store).NewCard(); store.Save();
+        store.Config.Card=svc.NewCard(); store.Save();
         foreach(var profile in new[]{"window","borderless","x2","x3","d3d12"}){
           store.Config.Engine="f61e"; store.Config.Aspect="4:3"; store.Config.Backend=profile=="d3d12"?"d3d12":"vulkan"; store.Config.Scale=profile=="x2"?2:profile=="x3"?3:1; store.Config.Mode=profile=="borderless"?"borderless":"window"; store.Save();
           var child=svc.Launch(workspace,120,null).GetAwaiter().GetResult();
